@@ -1,0 +1,22 @@
+namespace PriveRex.Utilities;
+
+public static class TimeUtilities
+{
+    /// <summary>
+    /// Returns null when the zone id is unknown or the conversion throws. How the source is read
+    /// depends on dateTime.Kind.
+    /// </summary>
+    public static DateTime? ConvertTime(string timeZone, DateTime dateTime)
+    {
+        try
+        {
+            var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
+            var timestamp = TimeZoneInfo.ConvertTime(dateTime, timeZoneInfo);
+            return timestamp;
+        }
+        catch (Exception e)
+        {
+            return null;
+        }
+    }
+}
