@@ -73,9 +73,9 @@ public static class SmartTagHelper
     public static List<SmartTag> GetSmartTags(string json)
     {
         // The first alternative captures name and settings in groups 1 and 2; the second catches a
-        // tag without brackets in group 3. The lazy quantifiers keep two tags on one line from
-        // merging into one match.
-        var starTagPattern = @"<<(.*?)\[(.*?)\]>>|<<(.*?)>>";
+        // tag without brackets in group 3. A name never holds '>', so a tag without brackets is not
+        // merged with a bracketed tag later on the same line.
+        var starTagPattern = @"<<([^>]*?)\[(.*?)\]>>|<<(.*?)>>";
 
         var regex = new Regex(starTagPattern);
         var matches = regex.Matches(json);

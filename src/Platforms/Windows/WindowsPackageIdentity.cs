@@ -20,6 +20,7 @@ internal static class WindowsPackageIdentity
     {
         get
         {
+            if (!OperatingSystem.IsWindows()) return false;
             uint length = 0;
             // A zero length and null buffer only probe for identity; no name is copied.
             int result = GetCurrentPackageFullName(ref length, 0);
