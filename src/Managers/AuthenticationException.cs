@@ -1,5 +1,6 @@
 using PriveRex.Utilities;
 using System;
+using System.ComponentModel;
 
 namespace PriveRex.Managers
 {
@@ -13,5 +14,20 @@ namespace PriveRex.Managers
         {
             Type = type;
         }
+    }
+
+    /// <summary>
+    /// Each Description holds the message text for that failure kind.
+    /// </summary>
+    public enum AuthenticationExceptionType
+    {
+        [Description("The Entra account for this resource no longer exists, please update the connecction settings.")]
+        EntraAccountMissing,
+        [Description("Failed to Authenticate - Logged in with incorrect accountg.")]
+        FailedWrongAccount,
+        [Description("Failed to Authenticate")]
+        FailedOther,
+        [Description("The Entra account already exists")]
+        DuplicateAccount
     }
 }

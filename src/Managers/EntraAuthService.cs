@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using AppSettings = PriveRex.Settings.AppSettings;
 
 namespace PriveRex.Managers;
 
@@ -90,7 +91,7 @@ public class EntraAuthService
 
 
         // Token caching 
-        var storageProperties = new StorageCreationPropertiesBuilder("msal_cache3.dat", DistributionData.AuthCacheRoot).Build();
+        var storageProperties = new StorageCreationPropertiesBuilder("msal_cache3.dat", DistributionData.AuthCacheRoot).WithLinuxUnprotectedFile().Build();
         // Blocks the constructor until the persistent cache is ready; tokens from earlier sessions
         // are then visible to silent sign-in.
         var helper = MsalCacheHelper.CreateAsync(storageProperties).GetAwaiter().GetResult();

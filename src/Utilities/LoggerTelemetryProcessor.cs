@@ -70,8 +70,8 @@ public class LoggerTelemetryProcessor : ITelemetryProcessor
 
         item.Context.Component.Version = AppInfo.Current.VersionString;
         item.Context.Cloud.RoleInstance = $"{AppSettingsManager.SystemId}";
-        // The user id is a hash of the Windows account name, never the name itself.
-        item.Context.User.Id = $"{WindowsIdentity.GetCurrent()?.Name.Hash()}";
+        // The user id is a hash of the OS account name (the Windows identity on Windows), never the name itself.
+        item.Context.User.Id = $"{(OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent()?.Name : Environment.UserName)?.Hash()}";
         item.Context.Session.Id = $"{AppSettingsManager.SessionId}";
     }
 

@@ -207,17 +207,3 @@ public class WindowsAuthContext
         _authResultForAzure = null;
     }
 }
-/// <summary>
-/// Each Description holds the message text for that failure kind.
-/// </summary>
-public enum AuthenticationExceptionType
-{
-    [Description("The Entra account for this resource no longer exists, please update the connecction settings.")]
-    EntraAccountMissing,
-    [Description("Failed to Authenticate - Logged in with incorrect accountg.")]
-    FailedWrongAccount,
-    [Description("Failed to Authenticate")]
-    FailedOther,
-    [Description("The Entra account already exists")]
-    DuplicateAccount
-}
