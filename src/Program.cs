@@ -11,6 +11,8 @@ using PriveRex.Utilities.LogUtilities;
 DistributionData.PrepareStartup();
 
 var builder = WebApplication.CreateBuilder(args);
+// The MudBlazor and framework files are served from the build output in every environment.
+builder.WebHost.UseStaticWebAssets();
 
 // One browser tab stands for the program's window: a window that goes away is dropped at once,
 // so only the open one listens to the app-wide events.
@@ -23,7 +25,7 @@ builder.Services.AddProgramServices(telemetryClient);
 var app = builder.Build();
 app.Services.StartProgramServices();
 
-app.UseStaticFiles();
+app.MapStaticAssets();
 app.UseAntiforgery();
 // The window opens on the databases page; there is no page of its own at the root.
 app.MapGet("/", () => Results.Redirect("/database"));
@@ -48,6 +50,7 @@ namespace PriveRex
             services.AddSingleton<EntraAuthService>();
             services.AddSingleton<AzureService>();
             services.AddSingleton<ApiService>();
+            services.AddSingleton<DataManagerFactory>();
             services.AddSingleton<AccountManager>();
             services.AddSingleton<NotificationService>();
             services.AddSingleton<OperationHistoryService>();

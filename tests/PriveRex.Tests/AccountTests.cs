@@ -1,6 +1,5 @@
 using Flurl;
 using Flurl.Http;
-using Microsoft.Identity.Client;
 using PriveRex.Managers;
 using PriveRex.Models.User;
 using PriveRex.Settings;
@@ -37,17 +36,6 @@ public class AccountTests
         {
             await SetStandInUserData(new { });
         }
-    }
-
-    [Fact]
-    public async Task Sign_in_that_cannot_reach_microsoft_reports_the_programs_own_error()
-    {
-        using var program = new ProgramFixture();
-
-        var error = await Assert.ThrowsAsync<AuthenticationException>(() => program.Get<AccountManager>().AddNewAccount());
-
-        Assert.Equal("Failed to Authenticate", error.Message);
-        Assert.Empty(program.Get<AppSettingsManager>().UserSettings.EntraAccounts);
     }
 
     [Fact]

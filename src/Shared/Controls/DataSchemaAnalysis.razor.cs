@@ -4,7 +4,7 @@ using PriveRex.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
-using static PriveRex.Models.User;
+using PriveRex.Models.User;
 
 namespace PriveRex.Shared.Controls
 {
