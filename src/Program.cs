@@ -24,8 +24,15 @@ builder.Services.AddProgramServices(telemetryClient);
 
 var app = builder.Build();
 app.Services.StartProgramServices();
+// Operation history is saved a minute after each change; stopping saves what is pending.
+app.Lifetime.ApplicationStopping.Register(() => app.Services.GetRequiredService<OperationHistoryService>().Flush());
 
 app.MapStaticAssets();
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Path.Combine(app.Environment.ContentRootPath, "node_modules", "monaco-editor", "min")),
+    RequestPath = "/monaco"
+});
 app.UseAntiforgery();
 // The window opens on the databases page; there is no page of its own at the root.
 app.MapGet("/", () => Results.Redirect("/database"));
@@ -55,6 +62,8 @@ namespace PriveRex
             services.AddSingleton<NotificationService>();
             services.AddSingleton<OperationHistoryService>();
             services.AddScoped<AppService>();
+            services.AddScoped<BulkDataUpdaterService>();
+            services.AddScoped<BulkDataTransferService>();
             return services;
         }
 

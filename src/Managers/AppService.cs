@@ -21,8 +21,11 @@ public class AppService
     private readonly AppSettingsManager _appSettingsManager;
     private readonly ILogger<AppService> _logger;
 
-    public AppService(ISnackbar snackbar, IDialogService dialogService, IJSRuntime jsRuntime, EventService eventService, AppSettingsManager appSettingsManager, ILogger<AppService> logger)
+    public AppService(ISnackbar snackbar, IDialogService dialogService, IJSRuntime jsRuntime, EventService eventService, AppSettingsManager appSettingsManager, ILogger<AppService> logger,
+        BulkDataUpdaterService bulkDataUpdaterService, BulkDataTransferService bulkDataTransferService)
     {
+        BulkDataUpdaterService = bulkDataUpdaterService;
+        BulkDataTransferService = bulkDataTransferService;
         _snackbar = snackbar;
         _dialogService = dialogService;
         _jsRuntime = jsRuntime;
@@ -30,6 +33,9 @@ public class AppService
         _appSettingsManager = appSettingsManager;
         _logger = logger;
     }
+
+    public BulkDataUpdaterService BulkDataUpdaterService { get; }
+    public BulkDataTransferService BulkDataTransferService { get; }
 
     public Guid? BulkOperationLastOpened { get; set; }
     public Guid? BulkTransferLastOpened { get; set; }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.CompilerServices;
 using Microsoft.Azure.Cosmos;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -100,6 +101,20 @@ public class DataManager
     }
 
     /// <summary>
+    /// The query's results page by page, for the bulk services, with each page's RU charge.
+    /// </summary>
+    public async IAsyncEnumerable<(List<JToken> Documents, double RequestCharge)> QueryPages(string databaseName, string containerName, string query, int pageSize, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        using var iterator = GetContainer(databaseName, containerName).GetItemQueryStreamIterator(query, null, new QueryRequestOptions { MaxItemCount = pageSize });
+        while (iterator.HasMoreResults)
+        {
+            using var response = await iterator.ReadNextAsync(cancellationToken);
+            response.EnsureSuccessStatusCode();
+            yield return (((JArray)Parse(new StreamReader(response.Content))["Documents"]!).ToList(), response.Headers.RequestCharge);
+        }
+    }
+
+    /// <summary>
     /// Reads up to MaxDocumentsToScan documents spread evenly over TimeBatchCount slices of the
     /// container's change times (_ts), groups them by the discriminator property's value and gives
     /// each record type its analysis.
@@ -138,6 +153,17 @@ public class DataManager
             x.Value.BuildAnalysis();
             return new ContainerSchemaRecordTypeModel { DiscriminatorValue = x.Key, Analysis = x.Value.Analysis!.Clone() };
         }).ToList();
+    }
+
+    /// <summary>
+    /// The RU/s a container can use: its own throughput (the autoscale maximum), else its database's
+    /// shared throughput; null on a serverless account or where none is set.
+    /// </summary>
+    public async Task<int?> GetContainerThroughput(string databaseName, string containerName)
+    {
+        var database = Client.GetDatabase(databaseName);
+        var (_, _, rus) = await ReadThroughput(() => database.GetContainer(containerName).ReadThroughputAsync(new RequestOptions()), ThroughputMode.None);
+        return rus ?? (await ReadThroughput(() => database.ReadThroughputAsync(new RequestOptions()), ThroughputMode.None)).Rus;
     }
 
     public async Task UpdateDatabaseThroughput(string databaseName, int throughput, bool isAutoscale)

@@ -361,7 +361,7 @@ namespace PriveRex.Pages
             }
             catch (CosmosException ce)
             {
-                var errorDetails = GetErrorDetails(ce);
+                var errorDetails = ce.GetErrorDetails();
                 _connectionValidationError = "Connection error: " + errorDetails.ErrorDetails;
                 _newConnectionValid = false;
             }

@@ -10,7 +10,7 @@ public static class ExceptionUtilities
     /// The readable part of a Cosmos DB error: the errors listed in the response body, or its message
     /// without the diagnostics that follow it, with the status code and activity id.
     /// </summary>
-    public static (string ErrorDetails, HttpStatusCode StatusCode, string ActivityId) GetErrorDetails(CosmosException exception)
+    public static (string ErrorDetails, HttpStatusCode StatusCode, string ActivityId) GetErrorDetails(this CosmosException exception)
     {
         var details = exception.Message;
         try
