@@ -58,6 +58,10 @@ namespace PriveRex
             services.AddSingleton<AzureService>();
             services.AddSingleton<ApiService>();
             services.AddSingleton<DataManagerFactory>();
+            services.AddSingleton<AiService>();
+            services.AddSingleton<QueryTemplateService>();
+            services.AddSingleton<PinnedDocumentService>();
+            services.AddSingleton<ExportService>();
             services.AddSingleton<AccountManager>();
             services.AddSingleton<NotificationService>();
             services.AddSingleton<OperationHistoryService>();

@@ -31,3 +31,12 @@ public class ProductTourDefinition
     public required string Name { get; set; }
     public required IReadOnlyList<ProductTourPageDefinition> Pages { get; set; }
 }
+
+/// <summary>
+/// A tour page shown on its own, or one pointing at the element that TargetId names.
+/// </summary>
+public enum ProductTourPageType
+{
+    Information,
+    Pointer
+}

@@ -78,7 +78,7 @@ public class DataSchemaViewer : ComponentBase
                 drawer.OpenComponent<MudOverlay>(17);
                 // The upgrade overlay shows only for users without the Pro permission. Absolute
                 // keeps it inside this div, and AutoClose false stops a click from dismissing it.
-                drawer.AddComponentParameter(18, "Visible", !AccountManager.HasPermission(User.UserPermissions.Pro));
+                drawer.AddComponentParameter(18, "Visible", !AccountManager.HasPermission(Models.User.UserPermissions.Pro));
                 drawer.AddComponentParameter(19, "DarkBackground", true);
                 drawer.AddComponentParameter(20, "Absolute", true);
                 drawer.AddComponentParameter(21, "AutoClose", false);
