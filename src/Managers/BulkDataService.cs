@@ -258,6 +258,24 @@ public abstract class BulkDataService
     }
 
     /// <summary>
+    /// Null when the query's first document has an id (or there is none); with a count query, also
+    /// counts the documents to process.
+    /// </summary>
+    protected async Task<string?> CheckQuery(DataManager dataManager, string database, string container, string query, string? countQuery)
+    {
+        var first = await dataManager.GetQueryResult(database, container, query, 1, false);
+        if (first.Rows.Count > 0 && first.Rows[0].GetData("id").Type == DataPointType.Null)
+        {
+            return "The query must return the id column.";
+        }
+        if (countQuery != null)
+        {
+            TotalItemsToProcess = await Count(dataManager, database, container, countQuery);
+        }
+        return null;
+    }
+
+    /// <summary>
     /// The count query's result, or 0 when there is none.
     /// </summary>
     protected static async Task<long> Count(DataManager dataManager, string database, string container, string countQuery)

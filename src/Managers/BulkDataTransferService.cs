@@ -22,16 +22,7 @@ public class BulkDataTransferService(OperationHistoryService operationHistorySer
         }
 
         await destinationDataManager.GetContainer(settings.DestinationDatabase, settings.DestinationContainer).ReadContainerAsync();
-        var first = await sourceDataManager.GetQueryResult(settings.SourceDatabase, settings.SourceContainer, settings.FullQuery, 1, false);
-        if (first.Rows.Count > 0 && first.Rows[0].GetData("id").Type == DataPointType.Null)
-        {
-            return "The query must return the id column.";
-        }
-        if (settings.CalculateRowCount)
-        {
-            TotalItemsToProcess = await Count(sourceDataManager, settings.SourceDatabase, settings.SourceContainer, settings.CountQuery);
-        }
-        return null;
+        return await CheckQuery(sourceDataManager, settings.SourceDatabase, settings.SourceContainer, settings.FullQuery, settings.CalculateRowCount ? settings.CountQuery : null);
     });
 
     public Task StartBulkTransfer(DataManager sourceDataManager, DataManager destinationDataManager, AppSettingBulkTransfer settings)
@@ -53,7 +44,7 @@ public class BulkDataTransferService(OperationHistoryService operationHistorySer
             {
                 TotalItemsToProcess = await Count(sourceDataManager, settings.SourceDatabase, settings.SourceContainer, settings.CountQuery);
             }
-            await foreach (var (documents, requestCharge) in sourceDataManager.QueryPages(settings.SourceDatabase, settings.SourceContainer, settings.FullQuery, BatchSize, cancellationToken))
+            await foreach (var (documents, requestCharge, _) in sourceDataManager.QueryPages(settings.SourceDatabase, settings.SourceContainer, new QueryDefinition(settings.FullQuery), BatchSize, cancellationToken: cancellationToken))
             {
                 await RecordRus(requestCharge, Cap(settings.MaximumRusPerSecondSource), cancellationToken);
                 await ProcessBatch(documents, async document =>

@@ -29,14 +29,10 @@ public class BulkDataUpdaterService(OperationHistoryService operationHistoryServ
             return document is JObject { } created && created["id"] != null ? null : "The JSON template must be an object with an id.";
         }
 
-        var first = await dataManager.GetQueryResult(settings.Database, settings.Container, settings.FullQuery, 1, false);
-        if (first.Rows.Count > 0 && first.Rows[0].GetData("id").Type == DataPointType.Null)
+        var queryError = await CheckQuery(dataManager, settings.Database, settings.Container, settings.FullQuery, settings.CalculateRowCount ? settings.CountQuery : null);
+        if (queryError != null)
         {
-            return "The query must return the id column.";
-        }
-        if (settings.CalculateRowCount)
-        {
-            TotalItemsToProcess = await Count(dataManager, settings.Database, settings.Container, settings.CountQuery);
+            return queryError;
         }
         foreach (var operation in settings.BulkOperationType == BulkOperationType.Update ? settings.Operations : [])
         {
@@ -90,7 +86,7 @@ public class BulkDataUpdaterService(OperationHistoryService operationHistoryServ
             {
                 TotalItemsToProcess = await Count(dataManager, settings.Database, settings.Container, settings.CountQuery);
             }
-            await foreach (var (documents, requestCharge) in dataManager.QueryPages(settings.Database, settings.Container, settings.FullQuery, BatchSize, cancellationToken))
+            await foreach (var (documents, requestCharge, _) in dataManager.QueryPages(settings.Database, settings.Container, new QueryDefinition(settings.FullQuery), BatchSize, cancellationToken: cancellationToken))
             {
                 await RecordRus(requestCharge, ContainerMaxRusPerSecond, cancellationToken);
                 await ProcessBatch(documents, async document => settings.BulkOperationType == BulkOperationType.Delete

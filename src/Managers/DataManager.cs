@@ -81,36 +81,36 @@ public class DataManager
 
     public async Task<QueryResultModel> GetQueryResult(string databaseName, string containerName, QueryDefinition query, int maxItems, bool markPartitionKeys = true, string? continuationToken = null)
     {
-        var container = GetContainer(databaseName, containerName);
-        var partitionKeys = markPartitionKeys ? await GetPartitionKeyNames(container) : null;
+        var partitionKeys = markPartitionKeys ? await GetPartitionKeyNames(GetContainer(databaseName, containerName)) : null;
         var result = new QueryResultModel();
-        using var iterator = container.GetItemQueryStreamIterator(query, continuationToken, new QueryRequestOptions { MaxItemCount = Math.Min(maxItems, 1000) });
-        while (iterator.HasMoreResults && result.Rows.Count < maxItems)
+        await foreach (var (documents, requestCharge, nextToken) in QueryPages(databaseName, containerName, query, Math.Min(maxItems, 1000), continuationToken))
         {
-            using var response = await iterator.ReadNextAsync();
-            response.EnsureSuccessStatusCode();
-            result.RequestCharge += response.Headers.RequestCharge;
-            result.ContinuationToken = response.ContinuationToken;
-            var documents = (JArray)Parse(new StreamReader(response.Content))["Documents"]!;
+            result.RequestCharge += requestCharge;
+            result.ContinuationToken = nextToken;
             foreach (var document in documents.Take(maxItems - result.Rows.Count))
             {
                 result.AddDocument(document, partitionKeys);
+            }
+            if (result.Rows.Count >= maxItems)
+            {
+                break;
             }
         }
         return result;
     }
 
     /// <summary>
-    /// The query's results page by page, for the bulk services, with each page's RU charge.
+    /// The query's results page by page, with each page's RU charge and the token of the next page.
     /// </summary>
-    public async IAsyncEnumerable<(List<JToken> Documents, double RequestCharge)> QueryPages(string databaseName, string containerName, string query, int pageSize, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<(List<JToken> Documents, double RequestCharge, string? ContinuationToken)> QueryPages(string databaseName, string containerName, QueryDefinition query, int pageSize,
+        string? continuationToken = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        using var iterator = GetContainer(databaseName, containerName).GetItemQueryStreamIterator(query, null, new QueryRequestOptions { MaxItemCount = pageSize });
+        using var iterator = GetContainer(databaseName, containerName).GetItemQueryStreamIterator(query, continuationToken, new QueryRequestOptions { MaxItemCount = pageSize });
         while (iterator.HasMoreResults)
         {
             using var response = await iterator.ReadNextAsync(cancellationToken);
             response.EnsureSuccessStatusCode();
-            yield return (((JArray)Parse(new StreamReader(response.Content))["Documents"]!).ToList(), response.Headers.RequestCharge);
+            yield return (((JArray)Parse(new StreamReader(response.Content))["Documents"]!).ToList(), response.Headers.RequestCharge, response.ContinuationToken);
         }
     }
 

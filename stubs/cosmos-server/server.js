@@ -29,12 +29,12 @@ function throughputError(content) {
     return rus >= 400 && rus <= 1000000 && rus % 100 === 0 ? null : `The offer throughput provided (${rus}) is outside of the allowed range 400 to 1000000 in steps of 100.`;
 }
 
+// Autoscale runs at a tenth of its maximum until load raises it.
+const autoscale = max => ({ offerThroughput: max / 10, offerAutopilotSettings: { maxThroughput: max } });
+
 function offerContent(req) {
     const autopilot = req.headers['x-ms-cosmos-offer-autopilot-settings'];
-    if (autopilot) {
-        const settings = JSON.parse(autopilot);
-        return { offerThroughput: settings.maxThroughput / 10, offerAutopilotSettings: { maxThroughput: settings.maxThroughput } };
-    }
+    if (autopilot) return autoscale(JSON.parse(autopilot).maxThroughput);
     const manual = req.headers['x-ms-offer-throughput'];
     return manual ? { offerThroughput: Number(manual) } : null;
 }
@@ -48,10 +48,9 @@ function addOffer(resource, content) {
 async function handleOffers(req, res, path) {
     if (req.method === 'POST') {
         const body = await readBody(req);
-        const parameter = (body.parameters || [])[0];
-        const literal = /offerResourceId\s*=\s*["']([^"']+)["']/i.exec(body.query || '');
-        const rid = parameter ? parameter.value : literal && literal[1];
-        const found = [...offers.values()].filter(x => !rid || x.offerResourceId === rid);
+        // The SDK asks for the offer of one resource: ... where r.offerResourceId = @targetRID
+        const rid = ((body.parameters || [])[0] || {}).value;
+        const found = [...offers.values()].filter(x => x.offerResourceId === rid);
         return send(res, 200, { _rid: '', Offers: found, _count: found.length });
     }
     const id = path.split('/')[2];
@@ -61,8 +60,8 @@ async function handleOffers(req, res, path) {
     const body = await readBody(req);
     const error = throughputError(body.content || {});
     if (error) return send(res, 400, { code: 'BadRequest', message: error });
-    const autoscale = body.content.offerAutopilotSettings;
-    offer.content = autoscale ? { offerThroughput: autoscale.maxThroughput / 10, offerAutopilotSettings: { maxThroughput: autoscale.maxThroughput } } : { offerThroughput: body.content.offerThroughput };
+    const settings = body.content.offerAutopilotSettings;
+    offer.content = settings ? autoscale(settings.maxThroughput) : { offerThroughput: body.content.offerThroughput };
     offer._etag = `"${id}-${Date.now()}"`;
     return send(res, 200, offer);
 }
