@@ -1,8 +1,11 @@
-// Stand-in for a Cosmos DB account: the npm package @vercel/cosmosdb-server on plain HTTP, loopback,
-// port $PORT (default 8081), with what the .NET SDK needs beyond it: account metadata pointing at
-// http://, query plans that let the server run each query as written, and offers (throughput).
-// Data lives in memory. Connection string: AccountEndpoint=http://localhost:8081/;AccountKey=<any base64>
-const { createHttpServer } = require('@vercel/cosmosdb-server');
+// Stand-in for the Cosmos DB emulator: the npm package @vercel/cosmosdb-server on HTTPS, loopback,
+// port $PORT (default 8081), with the certificate that stubs/stand-ins.sh makes, and with what the .NET
+// SDK needs beyond the package: query plans that let the server run each query as written, offers
+// (throughput), and a container replace that keeps the container's documents.
+// Data lives in memory. Connection string: AccountEndpoint=https://localhost:8081/;AccountKey=<any base64>
+const fs = require('fs');
+const { createHttpsServer } = require('@vercel/cosmosdb-server');
+const Collections = require('@vercel/cosmosdb-server/lib/account/collections').default;
 
 const port = Number(process.env.PORT || 8081);
 const offers = new Map(); // offer id -> offer
@@ -75,7 +78,19 @@ const queryPlan = {
     queryRanges: [{ min: '', max: 'FF', isMinInclusive: true, isMaxInclusive: false }]
 };
 
-const server = createHttpServer();
+// A real account keeps a container's documents when its properties are replaced; the package stores a
+// new, empty collection instead, so the old one is kept and given the new properties.
+const replaceCollection = Collections.prototype.replace;
+Collections.prototype.replace = function (data, original) {
+    const kept = this._data.get(original._rid);
+    const replaced = replaceCollection.call(this, data, original);
+    kept._data = this._data.get(replaced._rid).read();
+    this._data.set(replaced._rid, kept);
+    return replaced;
+};
+
+const certificates = `${__dirname}/certificate`;
+const server = createHttpsServer({ key: fs.readFileSync(`${certificates}/key.pem`), cert: fs.readFileSync(`${certificates}/cert.pem`) });
 const handlePackage = server.listeners('request')[0];
 server.removeAllListeners('request');
 server.on('request', (req, res) => {
@@ -87,10 +102,9 @@ server.on('request', (req, res) => {
     if (content && throughputError(content)) return send(res, 400, { code: 'BadRequest', message: throughputError(content) });
     const end = res.end.bind(res);
     res.end = (body, ...rest) => {
-        if (path === '' && typeof body === 'string') body = body.replaceAll('https://', 'http://');
         if (content && res.statusCode === 201) addOffer(JSON.parse(body), content);
         return end(body, ...rest);
     };
     handlePackage(req, res);
 });
-server.listen(port, '127.0.0.1', () => console.log(`Cosmos DB stand-in on http://localhost:${port}/`));
+server.listen(port, '127.0.0.1', () => console.log(`Cosmos DB stand-in on https://localhost:${port}/`));

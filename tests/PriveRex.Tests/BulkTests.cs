@@ -184,4 +184,18 @@ public class BulkTests
         Assert.StartsWith("Validation failed: ", messages[2]);
         Assert.Equal("At least one operation is required", messages[3]);
     }
+
+    [Fact]
+    public async Task Reopening_a_saved_transfer_hands_its_query_to_the_two_editors()
+    {
+        await using var program = new ProgramFixture();
+        var transfer = new AppSettingBulkTransfer("Saved") { QuerySelect = "c.id, c.name", QueryFrom = "c WHERE c.active" };
+        program.Get<AppSettingsManager>().UserSettings.BulkTransfers.Add(transfer);
+        program.Get<AppService>().BulkTransferLastOpened = transfer.Id;
+
+        program.Render<MudBlazor.MudPopoverProvider>();
+        program.Render<Pages.BulkTransfer>();
+
+        Assert.Equal(["c.id, c.name", "c WHERE c.active"], program.JSInterop.Invocations["manacoEditors.editor.SetEditorValue"].Select(x => (string?)x.Arguments[1]));
+    }
 }

@@ -9,7 +9,7 @@ namespace PriveRex.Tests;
 /// </summary>
 public static class CosmosStandIn
 {
-    public const string ConnectionString = "AccountEndpoint=http://localhost:8081/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==";
+    public const string ConnectionString = "AccountEndpoint=https://localhost:8081/;AccountKey=C2y6yDjf5/R+ob0N8A7Cgv30VRDJIWEHLM+4QDU5DE2nQ9nDuVTqobD4b8mGGyPMbIZnqyMsEcaGQy67XIw/Jw==";
 
     public static DataManager DataManager(ProgramFixture program) => program.Get<DataManagerFactory>().GetDataManagerWithConnectionString(ConnectionString, false);
 

@@ -18,7 +18,7 @@ public class SettingsTests
 
         var manager = new AppSettingsManager(events);
         manager.Load();
-        manager.UserSettings.Connections.Add(new AppSettingConnection { Name = "Local", AuthType = AppSettingConnectionAuthType.ConnectionString, ConnectionString = "AccountEndpoint=http://localhost:8081/;AccountKey=a2V5;" });
+        manager.UserSettings.Connections.Add(new AppSettingConnection { Name = "Local", AuthType = AppSettingConnectionAuthType.ConnectionString, ConnectionString = "AccountEndpoint=https://localhost:8081/;AccountKey=a2V5;" });
         manager.SaveSettings();
 
         Assert.Equal(["install", "settings"], raised);
@@ -30,7 +30,7 @@ public class SettingsTests
 
         var reloaded = new AppSettingsManager(new EventService());
         reloaded.Load();
-        Assert.Equal("AccountEndpoint=http://localhost:8081/;AccountKey=a2V5;", reloaded.UserSettings.Connections.Single().ConnectionString);
+        Assert.Equal("AccountEndpoint=https://localhost:8081/;AccountKey=a2V5;", reloaded.UserSettings.Connections.Single().ConnectionString);
         Assert.Equal(manager.SystemSettings.SystemId, reloaded.SystemSettings.SystemId);
     }
 
