@@ -260,13 +260,22 @@ public class EntraAuthService
                     {
                         if (silentLoginOnly == false)
                         {
-                            if (string.IsNullOrEmpty(loginWithUserIdentifier))
+                            try
                             {
-                                existingAuthResult = await _clientApplication.AcquireTokenInteractive(scopes).WithPrompt(Prompt.SelectAccount).ExecuteAsync();
+                                if (string.IsNullOrEmpty(loginWithUserIdentifier))
+                                {
+                                    existingAuthResult = await _clientApplication.AcquireTokenInteractive(scopes).WithPrompt(Prompt.SelectAccount).ExecuteAsync();
+                                }
+                                else
+                                {
+                                    existingAuthResult = await _clientApplication.AcquireTokenInteractive(scopes).WithPrompt(Prompt.NoPrompt).WithAccount(existingAuthResult.Account).ExecuteAsync();
+                                }
                             }
-                            else
+                            catch (Exception exc)
                             {
-                                existingAuthResult = await _clientApplication.AcquireTokenInteractive(scopes).WithPrompt(Prompt.NoPrompt).WithAccount(existingAuthResult.Account).ExecuteAsync();
+                                existingAuthResult = null;
+                                _logger.LogError(exc, "EntraAuthService - Failed to renew access token interactive");
+                                throw new AuthenticationException(AuthenticationExceptionType.FailedOther);
                             }
                         }
                         else
@@ -314,7 +323,8 @@ public class EntraAuthService
     public async Task Logout(AppSettingEntraAccount account)
     {
         // Looked up before removal so its token accounts can also be matched below.
-        var authContext = CachedAuthContexts.FirstOrDefault(x => x.UserUniqueId == account.EntraUserUniqueId);
+        EntraAuthContext? authContext;
+        lock (CachedAuthContexts) authContext = CachedAuthContexts.FirstOrDefault(x => x.UserUniqueId == account.EntraUserUniqueId);
         try
         {
             // Matches by name or by either token's home account id, so cache entries under a
@@ -338,7 +348,7 @@ public class EntraAuthService
                 authContext.ApiAuthResult = null;
                 authContext.AzureAuthResult = null;
             }
-            CachedAuthContexts.RemoveAll(x => x.UserUniqueId == account.EntraUserUniqueId);
+            lock (CachedAuthContexts) CachedAuthContexts.RemoveAll(x => x.UserUniqueId == account.EntraUserUniqueId);
         }
     }
 
@@ -348,13 +358,17 @@ public class EntraAuthService
     /// </summary>
     private static EntraAuthContext GetOrCreateAuthContextFromCache(string entraUserUniqueId, string usernameHint)
     {
-        var cachedAuthContext = CachedAuthContexts.FirstOrDefault(x => x.UserUniqueId == entraUserUniqueId);
-        if (cachedAuthContext == null)
+        // Locked, so concurrent token requests and Logout share one context per user.
+        lock (CachedAuthContexts)
         {
-            cachedAuthContext = new EntraAuthContext(entraUserUniqueId, usernameHint);
-            CachedAuthContexts.Add(cachedAuthContext);
-        }
+            var cachedAuthContext = CachedAuthContexts.FirstOrDefault(x => x.UserUniqueId == entraUserUniqueId);
+            if (cachedAuthContext == null)
+            {
+                cachedAuthContext = new EntraAuthContext(entraUserUniqueId, usernameHint);
+                CachedAuthContexts.Add(cachedAuthContext);
+            }
 
-        return cachedAuthContext;
+            return cachedAuthContext;
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace PriveRex.Managers
         /// </summary>
         public byte[] ExportToExcel(QueryResultModel queryResults)
         {
-            var workbook = new XLWorkbook();
+            using var workbook = new XLWorkbook();
             var worksheet = workbook.Worksheets.Add("Data");
 
             int columnIndex = 1; // ClosedXML uses 1-based indexing

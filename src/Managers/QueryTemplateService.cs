@@ -101,7 +101,7 @@ public class QueryTemplateService
             {
                 QueryTemplateModel template = new()
                 {
-                    Name = queryNode.Attributes?["Name"].Value ?? string.Empty,
+                    Name = queryNode.Attributes?["Name"]?.Value ?? string.Empty,
                     Query = queryNode.InnerText.Trim(['\n', '\r']) // Trim newline characters
                 };
                 templates.Add(template);

@@ -337,7 +337,8 @@ public partial class BulkOperations : ComponentBase, IAsyncDisposable
             _errorMessage = "Bulk operation validation failed. Please check your connection and configuration and try again.";
         }
 
-        // isValid is set only when the service reports Success and no exception was caught.
+        // isValid is set only when the service reports Success and no exception was caught; a
+        // caught error's text is kept over the service's message.
         if (isValid)
         {
             _errorMessage = null;
@@ -345,7 +346,7 @@ public partial class BulkOperations : ComponentBase, IAsyncDisposable
         }
         else
         {
-            _errorMessage = AppService.BulkDataUpdaterService.Message;
+            _errorMessage ??= AppService.BulkDataUpdaterService.Message;
         }
     }
 

@@ -201,9 +201,8 @@ public partial class BulkTransfer : ComponentBase, IAsyncDisposable
 		}
 		else
 		{
-			// Replaces any exception message set above with the service's message, which may be
-			// empty.
-			_errorMessage = AppService.BulkDataTransferService.Message;
+			// The service's message is shown only when no exception message was set above.
+			_errorMessage ??= AppService.BulkDataTransferService.Message;
 		}
 
 

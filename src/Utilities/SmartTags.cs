@@ -105,7 +105,7 @@ public static class SmartTagHelper
             tags.Add(smartTag);
 
             // Names match the enum without regard to case, so guid and GUID both parse.
-            if (!Enum.TryParse(tag, true, out SmartTagType type))
+            if (!Enum.TryParse(tag, true, out SmartTagType type) || !Enum.IsDefined(type))
             {
                 smartTag.IsValid = false;
                 smartTag.Error = $"Invalid Tag Name: {tag}";

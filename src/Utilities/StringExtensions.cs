@@ -16,7 +16,7 @@ public static class StringExtensions
         try
         {
             // Any parse failure returns false.
-            var json = JsonDocument.Parse(data);
+            using var json = JsonDocument.Parse(data);
             return true;
         }
         catch (Exception e)

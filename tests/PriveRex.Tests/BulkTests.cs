@@ -1,3 +1,4 @@
+using Bunit;
 using Microsoft.Azure.Cosmos;
 using Newtonsoft.Json.Linq;
 using PriveRex.Managers;
@@ -183,6 +184,41 @@ public class BulkTests
         Assert.Equal("The query must return the id column.", messages[1]);
         Assert.StartsWith("Validation failed: ", messages[2]);
         Assert.Equal("At least one operation is required", messages[3]);
+    }
+
+    [Fact]
+    public async Task A_validation_that_cannot_reach_the_connection_shows_why_on_both_bulk_pages()
+    {
+        await using var program = new ProgramFixture();
+        var settings = program.Get<AppSettingsManager>().UserSettings;
+        var connection = new AppSettingConnection
+        {
+            Name = "Shop on Azure", AuthType = AppSettingConnectionAuthType.AzureAuth, EntraAccountId = Guid.NewGuid(), AzureCosmosAccountId = "shop",
+            Databases = [new() { Name = "shop", Containers = [new() { Name = "orders" }] }]
+        };
+        settings.Connections.Add(connection);
+        var update = new AppSettingBulkOperation("Close", BulkOperationType.Update)
+        {
+            ConnectionId = connection.Id, Database = "shop", Container = "orders", QuerySelect = "*", QueryFrom = "c",
+            Operations = [new() { PropertyName = "status", NewValue = "closed" }]
+        };
+        settings.BulkOperations.Add(update);
+        var transfer = new AppSettingBulkTransfer("Archive")
+        {
+            SourceConnectionId = connection.Id, SourceDatabase = "shop", SourceContainer = "orders",
+            DestinationConnectionId = connection.Id, DestinationDatabase = "shop", DestinationContainer = "orders", QuerySelect = "*", QueryFrom = "c"
+        };
+        settings.BulkTransfers.Add(transfer);
+        (program.Get<AppService>().BulkOperationLastOpened, program.Get<AppService>().BulkTransferLastOpened) = (update.Id, transfer.Id);
+        program.JSInterop.Setup<string>("manacoEditors.editor.GetEditorValue", _ => true).SetResult("c");
+        program.Render<MudBlazor.MudPopoverProvider>();
+
+        foreach (var page in new IRenderedComponent<Microsoft.AspNetCore.Components.IComponent>[] { program.Render<Pages.BulkOperations>(), program.Render<Pages.BulkTransfer>() })
+        {
+            page.FindAll("button").First(x => x.TextContent.Trim() == "Next / Validate").Click();
+
+            page.WaitForAssertion(() => Assert.Contains("The Entra account for this resource no longer exists", page.Markup), TimeSpan.FromSeconds(10));
+        }
     }
 
     [Fact]

@@ -60,7 +60,8 @@ public class WindowsAuthContext
     public async Task<BearerTokenCredential> GetAccessTokenForApi(bool silentLoginOnly)
     {
         _authResultForApi = await GetAccessToken(_authResultForApi, AppSettings.PriveRexApiScopes.ToList(), silentLoginOnly);
-        return new BearerTokenCredential(_authResultForApi.AccessToken, _authResultForApi.ExpiresOn);
+        // A silent-only request with no cached token gives no credential.
+        return _authResultForApi == null ? null : new BearerTokenCredential(_authResultForApi.AccessToken, _authResultForApi.ExpiresOn);
     }
 
     public async Task<BearerTokenCredential> GetAccessTokenForAazure()
@@ -78,7 +79,7 @@ public class WindowsAuthContext
         //Get token
         if (existingAuthResult == null)
         {
-            if (_loginWithUserIdentifier != null)
+            if (!string.IsNullOrEmpty(_loginWithUserIdentifier))
             {
                 try
                 {
@@ -127,7 +128,7 @@ public class WindowsAuthContext
                 }
             }
         }
-        else if (existingAuthResult.ExpiresOn > DateTime.UtcNow.AddMinutes(-5))
+        else if (existingAuthResult.ExpiresOn <= DateTime.UtcNow.AddMinutes(5))
         {
             //Get the user's account (IAccount)
             try
@@ -143,22 +144,31 @@ public class WindowsAuthContext
                 // failed silent call left it untouched.
                 if (silentLoginOnly == false)
                 {
-                    if (string.IsNullOrEmpty(_loginWithUserIdentifier))
+                    try
                     {
-                        existingAuthResult = await _clientApplication
-                            .AcquireTokenInteractive(scopes)
-                            .WithPrompt(Prompt.SelectAccount)
-                            .ExecuteAsync();
+                        if (string.IsNullOrEmpty(_loginWithUserIdentifier))
+                        {
+                            existingAuthResult = await _clientApplication
+                                .AcquireTokenInteractive(scopes)
+                                .WithPrompt(Prompt.SelectAccount)
+                                .ExecuteAsync();
+                        }
+                        else
+                        {
+                            // Reuses the account from the earlier result so that the user is not asked
+                            // to pick again.
+                            existingAuthResult = await _clientApplication
+                                .AcquireTokenInteractive(scopes)
+                                .WithPrompt(Prompt.NoPrompt)
+                                .WithAccount(existingAuthResult.Account)
+                                .ExecuteAsync();
+                        }
                     }
-                    else
+                    catch (Exception e)
                     {
-                        // Reuses the account from the earlier result so that the user is not asked
-                        // to pick again.
-                        existingAuthResult = await _clientApplication
-                            .AcquireTokenInteractive(scopes)
-                            .WithPrompt(Prompt.NoPrompt)
-                            .WithAccount(existingAuthResult.Account)
-                            .ExecuteAsync();
+                        existingAuthResult = null;
+                        _logger.LogError(e, "WindowsAuthContext - Failed to renew access token interactive");
+                        throw new AuthenticationException(AuthenticationExceptionType.FailedOther);
                     }
                 }
             }

@@ -38,9 +38,8 @@ public class CheckboxList : ComponentBase
         }
 
         builder.OpenComponent<ValidationField>(4);
-        // The validation slot is passed the name "Validate", so the error shown comes from the
-        // Validate method below.
-        builder.AddComponentParameter(5, "GetValidationError", "Validate");
+        // The validation slot is handed the Validate method below, so the error shown comes from it.
+        builder.AddComponentParameter(5, "Validation", (Func<string, string>)(_ => Validate()));
         builder.CloseComponent();
 
         foreach (var item in _checkBoxItems)
@@ -50,9 +49,13 @@ public class CheckboxList : ComponentBase
             builder.AddComponentParameter(8, "Color", Color.Primary);
             builder.AddComponentParameter(9, "Dense", true);
             builder.AddComponentParameter(10, "Value", item.Checked);
-            // A checkbox change only flips the private item's flag. SelectedItems, the
-            // exclusive-choice rules and the change callbacks run only through CheckChanged.
-            builder.AddComponentParameter(11, "ValueChanged", EventCallback.Factory.Create<bool>(this, newValue => item.Checked = newValue));
+            // A checkbox change flips the item's flag, then CheckChanged updates SelectedItems,
+            // applies the exclusive-choice rules and raises the change callbacks.
+            builder.AddComponentParameter(11, "ValueChanged", EventCallback.Factory.Create<bool>(this, async newValue =>
+            {
+                item.Checked = newValue;
+                await CheckChanged(newValue, item.Label);
+            }));
             builder.CloseComponent();
         }
     }
@@ -95,7 +98,7 @@ public class CheckboxList : ComponentBase
 
     /// <summary>
     /// Order matters here. SelectedItems is updated first, then the exclusive rules adjust the
-    /// checkboxes, then validation is reset, and only then are the listeners told.
+    /// checkboxes and SelectedItems, then validation is reset, and only then are the listeners told.
     /// </summary>
     protected async Task CheckChanged(bool isChecked, string value)
     {
@@ -120,7 +123,10 @@ public class CheckboxList : ComponentBase
                 foreach (var item in _checkBoxItems)
                 {
                     if (item.Label != value)
+                    {
                         item.Checked = false;
+                        SelectedItems.Remove(item.Label);
+                    }
                 }
             }
             else
@@ -132,6 +138,7 @@ public class CheckboxList : ComponentBase
                     if (ExclusiveSelectionItems.Any(x => x == item.Label))
                     {
                         item.Checked = false;
+                        SelectedItems.Remove(item.Label);
                     }
                 }
             }

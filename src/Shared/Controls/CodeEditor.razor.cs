@@ -41,7 +41,7 @@ public class CodeEditor : ComponentBase, IDisposable
         builder.AddMarkupContent(0, "<style>\r\n\t.monaco-editor{\r\n\t\t/* this fixes manco automatic layout width/height */\r\n\t\tposition: absolute;\r\n\t}\r\n</style>\r\n\r\n");
         builder.OpenElement(1, "div");
         builder.AddAttribute(2, "id", Id);
-        builder.AddAttribute(3, "style", "height: 100%;");
+        builder.AddAttribute(3, "style", $"height: {Height};");
         builder.CloseElement();
     }
 

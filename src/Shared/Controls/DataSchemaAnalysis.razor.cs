@@ -292,11 +292,11 @@ namespace PriveRex.Shared.Controls
 		}
 
 		/// <summary>
-		/// Cells are rendered as MudTh, so data cells get header-cell markup.
+		/// Cells are rendered as MudTd, the table's data-cell markup.
 		/// </summary>
 		private static void AddRowCell(RenderTreeBuilder builder, int sequence, RenderFragment content)
 		{
-			builder.OpenComponent<MudTh>(sequence);
+			builder.OpenComponent<MudTd>(sequence);
 			builder.AddAttribute(sequence + 1, "ChildContent", content);
 			builder.CloseComponent();
 		}

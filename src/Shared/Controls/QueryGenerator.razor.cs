@@ -116,6 +116,7 @@ public partial class QueryGenerator {
 
 		var selectedRecordTypes = new List<ContainerSchemaRecordTypeModel>();
 		var selectedSchemaRecordType = SchemaRecordType;
+		string? normalizedRecordType = null;
 
 		if (!string.IsNullOrWhiteSpace(selectedSchemaRecordType)) {
 			selectedRecordTypes = schema.RecordTypes
@@ -123,6 +124,9 @@ public partial class QueryGenerator {
 					string.Equals(x.DiscriminatorValue, selectedSchemaRecordType, StringComparison.OrdinalIgnoreCase) ||
 					string.Equals(x.RecordTypeDisplay, selectedSchemaRecordType, StringComparison.OrdinalIgnoreCase))
 				.ToList();
+			// The matched record type's own value is sent, also when the filter named it by its
+			// display name or in other casing.
+			normalizedRecordType = selectedRecordTypes.FirstOrDefault()?.DiscriminatorValue;
 
 			// An unmatched filter falls through to all record types, and the returned record type
 			// becomes null so the request does not name a type absent from the schema.
@@ -164,12 +168,12 @@ public partial class QueryGenerator {
 
 		if (!properties.Any()) {
 			// Record type and discriminator are still sent when no usable properties were found.
-			return (selectedSchemaRecordType, null, GetSchemaRecordTypePropertyName(schema), selectedSchemaRecordType);
+			return (selectedSchemaRecordType, null, GetSchemaRecordTypePropertyName(schema), normalizedRecordType);
 		}
 
 		// Sorted by name so the same schema always yields the same property order.
 		var propertyTypes = properties.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value.Type, StringComparer.OrdinalIgnoreCase);
-		return (selectedSchemaRecordType, propertyTypes, GetSchemaRecordTypePropertyName(schema), selectedSchemaRecordType);
+		return (selectedSchemaRecordType, propertyTypes, GetSchemaRecordTypePropertyName(schema), normalizedRecordType);
 	}
 
 	private static string? GetSchemaRecordTypePropertyName(ContainerSchemaModel schema) {

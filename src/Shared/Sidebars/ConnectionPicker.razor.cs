@@ -431,6 +431,9 @@ namespace PriveRex.Shared.Sidebars
 			}
 
 			await SchemaRecordTypeChanged.InvokeAsync(null);
+			// Cleared here too, so an auto-pick that follows before the parent re-renders compares
+			// against null and not the stale value.
+			SchemaRecordType = null;
 		}
 
 		/// <summary>

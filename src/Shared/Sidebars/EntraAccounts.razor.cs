@@ -143,6 +143,8 @@ namespace PriveRex.Shared.Sidebars
 				// after closing.
 				_loaded = true;
 				StateHasChanged();
+				// Yields so the closed drawer is rendered before Open flips.
+				await Task.Yield();
 			}
 
 			_showSidebar = isOpen;

@@ -44,7 +44,7 @@ namespace PriveRex.Shared.Sidebars
 		/// The fixed query is HTML-encoded before newlines become &lt;br /&gt;, so query text
 		/// cannot inject markup. A null query renders as empty.
 		/// </summary>
-		private MarkupString? FixedQueryDisplay => new(WebUtility.HtmlEncode(_fixedQuery)?.Replace("\n", "<br />") ?? "");
+		private MarkupString FixedQueryDisplay => new(WebUtility.HtmlEncode(_fixedQuery)?.Replace("\n", "<br />") ?? "");
 
 		[Parameter]
 		public EventCallback<bool> IsOpenChanged { get; set; }
@@ -202,13 +202,14 @@ namespace PriveRex.Shared.Sidebars
 
 		private async Task RepairQuery()
 		{
+			// Guards against overlapping requests, before the try so that only the running request
+			// clears the flag in finally; a failed call does not leave the panel stuck loading.
+			if (_isFixingQuery)
+				return;
+
+			var queryToFix = _queryToFix;
 			try
 			{
-				// Guards against overlapping requests. The flag is cleared in finally, so a failed
-				// call does not leave the panel stuck loading.
-				if (_isFixingQuery)
-					return;
-
 				_isFixingQuery = true;
 				_fixedQueryExplation = null;
 				_fixedQuery = null;
@@ -243,6 +244,14 @@ namespace PriveRex.Shared.Sidebars
 			finally
 			{
 				_isFixingQuery = false;
+			}
+
+			// A query shown while this request ran is fixed now, so its drawer does not keep the
+			// earlier query's result.
+			if (_queryToFix != queryToFix)
+			{
+				await RepairQuery();
+				return;
 			}
 
 			// Runs after finally, so the render sees _isFixingQuery cleared together with either
@@ -298,6 +307,7 @@ namespace PriveRex.Shared.Sidebars
 			}
 
 			var recordTypeFilterValue = QueryExecutionContext.SchemaRecordType;
+			string discriminatorValue = null;
 
 			var selectedRecordTypes = new List<ContainerSchemaRecordTypeModel>();
 			if (!string.IsNullOrWhiteSpace(recordTypeFilterValue))
@@ -307,6 +317,9 @@ namespace PriveRex.Shared.Sidebars
 						|| string.Equals(x.RecordTypeDisplay, recordTypeFilterValue, StringComparison.OrdinalIgnoreCase)
 					)
 					.ToList();
+				// The matched record type's own value is sent, also when the filter named it by its
+				// display name or in other casing.
+				discriminatorValue = selectedRecordTypes.FirstOrDefault()?.DiscriminatorValue;
 
 				// A filter that matches no record type is dropped, so the discriminator value sent
 				// is null rather than a value the schema does not know.
@@ -366,7 +379,7 @@ namespace PriveRex.Shared.Sidebars
 					recordTypeFilterValue,
 					null,
 					GetSchemaRecordTypePropertyName(schema),
-					recordTypeFilterValue);
+					discriminatorValue);
 			}
 
 			// Sorting by key gives the payload a stable property order. For example, "id", "Age"
@@ -375,7 +388,7 @@ namespace PriveRex.Shared.Sidebars
 				recordTypeFilterValue,
 				propertyTypes.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value.Type, StringComparer.OrdinalIgnoreCase),
 				GetSchemaRecordTypePropertyName(schema),
-				recordTypeFilterValue);
+				discriminatorValue);
 		}
 
 		private static string GetSchemaRecordTypePropertyName(ContainerSchemaModel schema)
