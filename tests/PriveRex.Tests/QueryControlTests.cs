@@ -57,7 +57,6 @@ public class QueryControlTests
         await using var program = new ProgramFixture();
         program.SignInPrimaryAccount();
         var connectionId = AddSchema(program, "orders");
-        program.Render<MudPopoverProvider>();
         var cut = program.Render<QueryGenerator>(p => p.Add(x => x.IsOpen, true).Add(x => x.ConnectionId, connectionId)
             .Add(x => x.DatabaseName, "shop").Add(x => x.ContainerName, "orders").Add(x => x.SchemaRecordType, "ORDER"));
 
