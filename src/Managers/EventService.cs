@@ -26,10 +26,7 @@ public class EventService
     public event Action<Guid>? OnQueryRenamed;
     public event Action<Guid>? OnQueryDeleted;
     public event Action<Guid>? OnQueryExecuteStart;
-    /// <summary>
-    /// Raised by QueryExecuteComplete; subscribe to this name for completion.
-    /// </summary>
-    public event Action<Guid>? OneQueryExecuteComplete;
+    public event Action<Guid>? OnQueryExecuteComplete;
 
     public event Action<int, int>? OnWindowSizeUpdated;
 
@@ -93,7 +90,7 @@ public class EventService
 
     public void QueryExecuteComplete(Guid queryId)
     {
-        OneQueryExecuteComplete?.Invoke(queryId);
+        OnQueryExecuteComplete?.Invoke(queryId);
     }
 
     public void WindowSizeUpdated(int width, int height)
