@@ -44,9 +44,9 @@ namespace PriveRex.Managers
                 {
                     return dataManager;
                 }
-                var dataManager2 = new DataManager(connectionString, "Connection", isDirectConnection, _loggerFactory.CreateLogger<DataManager>());
-                _dataManager.TryAdd(connectionString, dataManager2);
-                return dataManager2;
+                var newDataManager = new DataManager(connectionString, "Connection", isDirectConnection, _loggerFactory.CreateLogger<DataManager>());
+                _dataManager.TryAdd(connectionString, newDataManager);
+                return newDataManager;
             }
         }
         /// <summary>
