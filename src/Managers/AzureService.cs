@@ -60,13 +60,11 @@ public class AzureService
             // The whole paged listing is buffered before mapping, so one call holds every
             // subscription in memory.
             var subsList = await client.GetSubscriptions().GetAllAsync().ToListAsync();
-            var subs = subsList.Select(x => new AzureSubscriptionResourceModel
+            return subsList.Select(x => new AzureSubscriptionResourceModel
             {
                 Id = x.Id,
                 DisplayName = x.Data.DisplayName
             }).ToList();
-
-            return subs;
         });
     }
 
@@ -81,13 +79,11 @@ public class AzureService
 
             var cosmosList = await sub.GetCosmosDBAccountsAsync().ToListAsync();
 
-            var accounts = cosmosList.Select(x => new AzureCosmosDbResourceModel
+            return cosmosList.Select(x => new AzureCosmosDbResourceModel
             {
                 Id = x.Id,
                 DisplayName = x.Data.Name,
             }).ToList();
-
-            return accounts;
         });
     }
 
@@ -101,9 +97,7 @@ public class AzureService
 
             // First throws InvalidOperationException when no entry has exactly this description;
             // the match is case-sensitive and no other connection string is used as a fallback.
-            var primaryConnectionString = connectionStringList.First(x => x.Description == "Primary SQL Connection String").ConnectionString;
-
-            return primaryConnectionString;
+            return connectionStringList.First(x => x.Description == "Primary SQL Connection String").ConnectionString;
         });
     }
 }

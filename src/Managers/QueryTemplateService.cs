@@ -58,20 +58,17 @@ public class QueryTemplateService
         {
             // Keeping the settings object lets the caller edit or delete the exact stored entry
             // behind this row.
-            QueryTemplateModel temp = new()
+            templates.Add(new()
             {
                 Name = userQueryTemplate.Name,
                 Query = userQueryTemplate.Query,
                 AppSettingQueryTemplate = userQueryTemplate
-            };
-
-            templates.Add(temp);
+            });
         }
 
         // Entries with CanEditOrDelete come first, then the rest; within each group the order is
         // by name.
-        List<QueryTemplateModel> filteredList = templates.OrderBy(x => x.CanEditOrDelete ? 0 : 1).ThenBy(x => x.Name).ToList();
-        return filteredList;
+        return templates.OrderBy(x => x.CanEditOrDelete ? 0 : 1).ThenBy(x => x.Name).ToList();
     }
 
     private void LoadBuiltInQueryTemplates()

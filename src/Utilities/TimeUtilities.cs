@@ -11,10 +11,9 @@ public static class TimeUtilities
         try
         {
             var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
-            var timestamp = TimeZoneInfo.ConvertTime(dateTime, timeZoneInfo);
-            return timestamp;
+            return TimeZoneInfo.ConvertTime(dateTime, timeZoneInfo);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }

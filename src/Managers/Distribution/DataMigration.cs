@@ -118,7 +118,7 @@ public sealed class DataMigration
     /// Returns upper-case hex, so callers compare the result without regard to case.
     /// </summary>
     public static string Hash(string path) { using FileStream s = new(path, FileMode.Open, FileAccess.Read, FileShare.Read); return System.Convert.ToHexString(SHA256.HashData(s)); }
-    public static T Read<T>(string path) { T value = JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? throw new InvalidDataException("Invalid migration metadata."); return value; }
+    public static T Read<T>(string path) => JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? throw new InvalidDataException("Invalid migration metadata.");
     public static void AtomicJson<T>(string path, T value)
     {
         var temp = path + "." + System.Guid.NewGuid().ToString("N") + ".tmp";

@@ -65,8 +65,7 @@ namespace PriveRex.Shared.Sidebars
 				drawer.CloseComponent();
 
 				drawer.OpenComponent<MudForm>(16);
-				// The cast selects the object-typed Model parameter.
-				drawer.AddComponentParameter(17, "Model", (object)Query);
+				drawer.AddComponentParameter(17, "Model", Query);
 				drawer.AddComponentParameter(18, "Style", "height: 100%");
 				drawer.AddAttribute(19, "ChildContent", (RenderFragment)(form =>
 				{
